@@ -37,7 +37,7 @@ class InstallerForm : Form {
     /// </summary>
     static readonly Regex ToolLine = new Regex(@"^\s+installing (.+?)(?: \(.*\))?(?: with winget| from its official download)?(?:\.\.\.|\.)?$");
     static readonly string Dot = "  " + '·' + "  ";
-    const string RepoUrl = "https://github.com/ZenviVan/ssx3-recomp";
+    internal const string RepoUrl = "https://github.com/ZenviVan/ssx3-recomp";
 
     // Names the tool that a line of the build script says it is installing.
     internal static string ToolOf(string text) {
@@ -755,3 +755,30 @@ class InstallerForm : Form {
         base.OnFormClosing(e);
     }
 }
+
+// The Windows shell's link object, which MakeShortcut saves as a .lnk file. The methods keep the
+// shell's own order, so that each call lands in its slot.
+[ComImport, InterfaceType(ComInterfaceType.InterfaceIsIUnknown), Guid("000214F9-0000-0000-C000-000000000046")]
+interface IShellLinkW {
+    void GetPath([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder file, int max, IntPtr findData, int flags);
+    void GetIDList(out IntPtr idList);
+    void SetIDList(IntPtr idList);
+    void GetDescription([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder name, int max);
+    void SetDescription([MarshalAs(UnmanagedType.LPWStr)] string name);
+    void GetWorkingDirectory([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder dir, int max);
+    void SetWorkingDirectory([MarshalAs(UnmanagedType.LPWStr)] string dir);
+    void GetArguments([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder args, int max);
+    void SetArguments([MarshalAs(UnmanagedType.LPWStr)] string args);
+    void GetHotkey(out short hotkey);
+    void SetHotkey(short hotkey);
+    void GetShowCmd(out int showCmd);
+    void SetShowCmd(int showCmd);
+    void GetIconLocation([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder path, int max, out int index);
+    void SetIconLocation([MarshalAs(UnmanagedType.LPWStr)] string path, int index);
+    void SetRelativePath([MarshalAs(UnmanagedType.LPWStr)] string path, int reserved);
+    void Resolve(IntPtr hwnd, int flags);
+    void SetPath([MarshalAs(UnmanagedType.LPWStr)] string file);
+}
+
+[ComImport, Guid("00021401-0000-0000-C000-000000000046")]
+class ShellLink {}

@@ -214,6 +214,22 @@ internal class Sky : Panel
     }
 }
 
+// Base of the custom controls: user-painted, double-buffered, on the shared backdrop.
+internal class Painted : Control
+{
+    public Painted()
+    {
+        // ResizeRedraw repaints in full on resize, as the drawings scale with the size.
+        SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint |
+                 ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
+    }
+
+    protected override void OnPaintBackground(PaintEventArgs e)
+    {
+        Th.Backdrop(e.Graphics, this);
+    }
+}
+
 // Splash art: gradient, soft light blob, and the SSX wordmark.
 internal class Hero : Painted
 {
