@@ -598,8 +598,12 @@ class InstallerForm : Form {
     }
 
     void Finish(bool ok, string message) {
-        // Finish is called from the build thread, so it re-runs itself on the UI thread.
-        if (InvokeRequired) { BeginInvoke(new Action<bool, string>(Finish), ok, message); return; }
+        // Finish is called from the build thread, so it re-runs itself on the UI thread. A window
+        // closed during the build has no handle left, and nothing to show.
+        if (InvokeRequired) {
+            try { BeginInvoke(new Action<bool, string>(Finish), ok, message); } catch (InvalidOperationException) {}
+            return;
+        }
         running = false;
         clock.Stop();
         if (ok) {

@@ -102,7 +102,7 @@ public class InstallerTests : IDisposable
     {
         if (built) Install.MarkBuilt(folder);
         using (InstallerForm form = Open(folder, arg))
-            Assert.True(Shown(form).OfType<Label>().Any(l => l.Text == title));
+            Assert.Contains(Shown(form).OfType<Label>(), l => l.Text == title);
     }
 
     [Fact]
