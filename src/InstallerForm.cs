@@ -153,7 +153,13 @@ class InstallerForm : Form {
         // The parameterless WaitForExit also waits for the redirected streams to drain. Every line
         // therefore reaches onLine before the exit code is returned.
         p.WaitForExit();
-        return p.ExitCode;
+        int exit = p.ExitCode;
+        // The ended build's job and process are released, so the next build starts afresh.
+        IntPtr job = buildJob;
+        buildJob = IntPtr.Zero; buildMain = null;
+        if (job != IntPtr.Zero) CloseHandle(job);
+        p.Dispose();
+        return exit;
     }
 
     public InstallerForm(string folder, bool setup, bool rebuild) {
@@ -480,6 +486,7 @@ class InstallerForm : Form {
         running = true; failed = cancelled = false;
         logBox.Clear();
         bar.Failed = stageList.Failed = false;
+        bar.Value = 0f;
         installTitle.Text = "Installing SSX 3";
         installTitle.ForeColor = Th.Text;
         percentLabel.ForeColor = Th.Accent;

@@ -112,8 +112,9 @@ internal class Link : Painted
     {
         Graphics g = e.Graphics;
         hits.Clear();
-        // HoverUnderline draws the underline only while the pointer is over the link.
-        bool underline = LinkBehavior != LinkBehavior.HoverUnderline || hover;
+        // HoverUnderline draws the underline only while the pointer is over the link, and
+        // NeverUnderline never draws it.
+        bool underline = LinkBehavior == LinkBehavior.HoverUnderline ? hover : LinkBehavior != LinkBehavior.NeverUnderline;
         // A negative length runs the link to the end of the text. An end past the text is clamped
         // per line below.
         int s = LinkArea.Start, en = LinkArea.Length < 0 ? Text.Length : LinkArea.Start + LinkArea.Length;

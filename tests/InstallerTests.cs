@@ -234,6 +234,11 @@ public class InstallerTests : IDisposable
             Assert.True(Until(() => Shows(form, "Built in"), 120), string.Join("\n", Shown(form).Select(c => c.Text)));
             Assert.True(Install.Built(folder));
             Assert.True(File.Exists(Install.GameExe(folder)));
+            // A rebuild's bar starts again from nothing.
+            Button(form, "Rebuild").PerformClick();
+            Button(form, "Rebuild").PerformClick();
+            Assert.True(Until(() => Shows(form, "0%"), 5));
+            Assert.True(Until(() => Shows(form, "Built in"), 120));
             Button(form, "Play SSX 3").PerformClick();
         }
         Assert.True(Until(() => File.Exists(Path.Combine(Install.GameDir(folder), "starts.log")), 10));
