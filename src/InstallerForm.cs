@@ -129,9 +129,9 @@ class InstallerForm : Form {
         psi.RedirectStandardError = true;
         // Console output is decoded with the OEM code page, the one console programs write in, so
         // non-ASCII text in the log comes through.
-        Encoding oemUnicode = Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage);
-        psi.StandardOutputEncoding = oemUnicode;
-        psi.StandardErrorEncoding = oemUnicode;
+        Encoding oem = Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage);
+        psi.StandardOutputEncoding = oem;
+        psi.StandardErrorEncoding = oem;
         psi.WorkingDirectory = source;
         Process p = new Process();
         p.StartInfo = psi;
@@ -379,12 +379,12 @@ class InstallerForm : Form {
         // Under RecompLauncher, Rebuild takes the slot the update button would use.
         rebuild.Bounds = new Rectangle(x + (Install.UnderLauncher ? Th.D(172) : Th.D(364)), y + Th.D(46), Th.D(170), bh);
         rebuild.Click += delegate { MakeShortcut(); ShowPage(1); };
-        Link folder = new Link { Text = "Open the SSX 3 folder", Font = Th.F(9.5f), LinkColor = Th.Link, ActiveLinkColor = Th.Accent, LinkBehavior = LinkBehavior.HoverUnderline, AutoSize = true, Location = new Point(x, y + Th.D(104)) };
-        folder.LinkClicked += delegate { Process.Start(new ProcessStartInfo("explorer.exe", "\"" + InstallFolder() + "\"")); };
+        Link folderLink = new Link { Text = "Open the SSX 3 folder", Font = Th.F(9.5f), LinkColor = Th.Link, ActiveLinkColor = Th.Accent, LinkBehavior = LinkBehavior.HoverUnderline, AutoSize = true, Location = new Point(x, y + Th.D(104)) };
+        folderLink.LinkClicked += delegate { Process.Start(new ProcessStartInfo("explorer.exe", "\"" + InstallFolder() + "\"")); };
         p.Controls.Add(play);
         if (!Install.UnderLauncher) p.Controls.Add(update);
         p.Controls.Add(rebuild);
-        p.Controls.Add(folder);
+        p.Controls.Add(folderLink);
     }
 
     // Compares this version against the newest release on GitHub.
@@ -536,11 +536,11 @@ class InstallerForm : Form {
                 tool = ToolOf(line) ?? (Regex.IsMatch(line, @"^\s+(.+: found|clang: .+)$") ? null : tool);
             Match m = NinjaStep.Match(line);
             if (m.Success && stage == BuildStage) {
-                float step = float.Parse(m.Groups[2].Value);
+                float total = float.Parse(m.Groups[2].Value);
                 // Ninja runs of fewer than 20 steps are ignored, so a short run can't fill the
                 // stage on its own. Max keeps the fraction from going backward. For example,
                 // "[150/600]" gives 0.25.
-                if (step >= 20) stageFrac = Math.Max(stageFrac, float.Parse(m.Groups[1].Value) / step);
+                if (total >= 20) stageFrac = Math.Max(stageFrac, float.Parse(m.Groups[1].Value) / total);
             }
         }
     }
