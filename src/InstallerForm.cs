@@ -590,7 +590,7 @@ class InstallerForm : Form {
             if (s == 2 && (++uacCheck % 12) == 0) uacOpen = UacPromptOpen();
             installStatus.Text = (s == 2 && uacOpen) ? "Windows is asking for administrator permission: allow it (look in the taskbar)."
                 : (s == 2 && t != null) ? "Installing " + t + ": Windows may ask for permission."
-                : Stages[s] + "..." + (s == 6 ? "  This is the longest step." : (s == 2 ? "  Windows may ask for administrator permission." : ""));
+                : Stages[s] + "..." + (s == BuildStage ? "  This is the longest step." : (s == 2 ? "  Windows may ask for administrator permission." : ""));
         }
         TimeSpan e = clock.Elapsed;
         // Minutes aren't wrapped at 60. For example, 75 s shows "1:15".
@@ -657,7 +657,7 @@ class InstallerForm : Form {
         page = p;
         for (int i = 0; i < pages.Length; i++) pages[i].Visible = (i == p);
         // Page 3 puts the rail one past its last item.
-        rail.Current = p == 3 ? 4 : p;
+        rail.Current = p == 3 ? rail.Items.Length : p;
         rail.Invalidate();
         UpdateFooter();
         if (p == 1 && isoField.Box.Text.Length == 0)
