@@ -36,7 +36,7 @@ class InstallerForm : Form {
     /// with winget..." captures "Kitware.CMake".
     /// </summary>
     static readonly Regex ToolLine = new Regex(@"^\s+installing (.+?)(?: \(.*\))?(?: with winget| from its official download)?(?:\.\.\.|\.)?$");
-    static readonly string Dot = "  " + '·' + "  ";
+    const string Dot = "  ·  ";
     internal const string RepoUrl = "https://github.com/ZenviVan/ssx3-recomp";
 
     // Names the tool that a line of the build script says it is installing.
@@ -272,10 +272,9 @@ class InstallerForm : Form {
             Font = Th.F(9.5f), ForeColor = Th.Faint, LinkColor = Th.Link, ActiveLinkColor = Th.Accent,
             Bounds = new Rectangle(x, c.Bottom + Th.D(14), w, Th.D(40))
         };
-        string full = eula.Text;
         // The link range is found by searching Text for this phrase, so the phrase must stay in
         // the text word for word.
-        eula.LinkArea = new LinkArea(full.IndexOf("Visual Studio license terms"), "Visual Studio license terms".Length);
+        eula.LinkArea = new LinkArea(eula.Text.IndexOf("Visual Studio license terms"), "Visual Studio license terms".Length);
         eula.LinkClicked += delegate { Process.Start("https://visualstudio.microsoft.com/license-terms/"); };
         p.Controls.Add(eula);
     }
@@ -618,9 +617,8 @@ class InstallerForm : Form {
             percentLabel.Text = "100%";
             // Setting the list one past its last index marks every stage as done.
             stageList.Current = Stages.Length;
-            TimeSpan t = clock.Elapsed;
             // Minutes are rounded, with at least 1. For example, 40 s shows "1 min".
-            doneSub.Text = "Built in " + Math.Max(1, (int)Math.Round(t.TotalMinutes)) + " min" + Dot + folder;
+            doneSub.Text = "Built in " + Math.Max(1, (int)Math.Round(clock.Elapsed.TotalMinutes)) + " min" + Dot + folder;
             // The shortcut box is pre-ticked only when this run produced the first build.
             if (firstBuild) shortcutCheck.Checked = true;
             ShowPage(3);

@@ -2,6 +2,7 @@
 // Custom-drawn controls for the wizard.
 //------------------------------------------------------------------------------
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Text;
@@ -29,7 +30,7 @@ internal class Link : Painted
     public event EventHandler LinkClicked;
 
     private bool hover;
-    readonly System.Collections.Generic.List<Rectangle> hits = new System.Collections.Generic.List<Rectangle>();
+    readonly List<Rectangle> hits = new List<Rectangle>();
 
     public Link() { ForeColor = Th.Faint; }
 
@@ -83,9 +84,9 @@ internal class Link : Painted
     }
 
     // Greedy wrap into {start, length} pairs.
-    System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<int, int>> Lines()
+    List<KeyValuePair<int, int>> Lines()
     {
-        var lines = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<int, int>>();
+        var lines = new List<KeyValuePair<int, int>>();
         int start = 0;
         while (start < Text.Length)
         {
@@ -101,7 +102,7 @@ internal class Link : Painted
                 if (next < 0) break;
                 next = Text.IndexOf(' ', next + 1);
             }
-            lines.Add(new System.Collections.Generic.KeyValuePair<int, int>(start, end - start));
+            lines.Add(new KeyValuePair<int, int>(start, end - start));
             // Skip the space the line broke on.
             start = end + 1;
         }

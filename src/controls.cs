@@ -74,8 +74,7 @@ internal class Bar : Painted
         float w = Math.Max(h, (Width - 1) * Math.Min(1.0f, Value));
         // At zero or below only the empty track is drawn.
         if (Value <= 0) return;
-        RectangleF fillRect = new RectangleF(0, 0, w, h);
-        using (GraphicsPath fill = Th.Pill(fillRect))
+        using (GraphicsPath fill = Th.Pill(new RectangleF(0, 0, w, h)))
         {
             if (Failed)
             {
